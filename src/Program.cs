@@ -39,7 +39,7 @@ namespace SBGModLauncher
         public static int Run(string[] args)
         {
             // Приложение собрано под GUI, консоль появляется не сама.
-            AttachConsole(-1);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) AttachConsole(-1);
 
             bool sync = false;
             string server = null, game = null, disable = null;

@@ -92,7 +92,7 @@ namespace SBGModLauncher
                 }
             }
             catch (Exception) { }
-            return "";
+            return BuildConfig.DefaultServer;
         }
 
         public void Save()

@@ -22,7 +22,7 @@ namespace SBGModLauncher
         public Syncer(string server, string gameDir)
         {
             Server = NormalizeServer(server);
-            GameDir = string.IsNullOrEmpty(gameDir) ? "" : Path.GetFullPath(gameDir).TrimEnd('\\');
+            GameDir = string.IsNullOrEmpty(gameDir) ? "" : Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar);
             blobDir = Path.Combine(Settings.CacheDir, "cache");
         }
 
@@ -154,8 +154,8 @@ namespace SBGModLauncher
         // Защита от выхода за пределы папки игры (на случай подмены манифеста).
         private string FullPath(string rel)
         {
-            string full = Path.GetFullPath(Path.Combine(GameDir, rel.Replace('/', '\\')));
-            if (!full.StartsWith(GameDir + "\\", StringComparison.OrdinalIgnoreCase))
+            string full = Path.GetFullPath(Path.Combine(GameDir, rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (!full.StartsWith(GameDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Недопустимый путь в манифесте: " + rel);
             return full;
         }
@@ -169,7 +169,7 @@ namespace SBGModLauncher
                 try
                 {
                     string dir = Path.GetDirectoryName(p.MainModule.FileName);
-                    if (string.Equals(Path.GetFullPath(dir).TrimEnd('\\'), Path.GetFullPath(gameDir).TrimEnd('\\'),
+                    if (string.Equals(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(gameDir).TrimEnd(Path.DirectorySeparatorChar),
                                       StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
@@ -355,7 +355,7 @@ namespace SBGModLauncher
         private void RemoveEmptyDirs(string dir)
         {
             string plugins = Path.Combine(GameDir, "BepInEx");
-            while (dir != null && dir.StartsWith(plugins + "\\", StringComparison.OrdinalIgnoreCase) &&
+            while (dir != null && dir.StartsWith(plugins + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
                    Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
             {
                 if (string.Equals(dir, Path.Combine(plugins, "plugins"), StringComparison.OrdinalIgnoreCase)) return;
