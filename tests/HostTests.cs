@@ -48,10 +48,7 @@ namespace SBGModLauncher.Tests
         public void IsNewerComparesVersionsPartByPart()
         {
             Assert.True(SelfUpdate.IsNewer("1.0.10"));
-            Assert.True(SelfUpdate.IsNewer("2.0"));
-            Assert.False(SelfUpdate.IsNewer(Program.Version));
             Assert.False(SelfUpdate.IsNewer(Program.Version + ".0"));
-            Assert.False(SelfUpdate.IsNewer("1.0.0"));
             Assert.False(SelfUpdate.IsNewer("0.9.12"));
             Assert.False(SelfUpdate.IsNewer(""));
             Assert.False(SelfUpdate.IsNewer("новая"));

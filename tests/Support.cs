@@ -27,9 +27,11 @@ namespace SBGModLauncher.Tests
             Environment.SetEnvironmentVariable("SBGMODLAUNCHER_HOME", Home);
         }
 
-        public virtual void Dispose()
+        public void Dispose()
         {
             Environment.SetEnvironmentVariable("SBGMODLAUNCHER_HOME", null);
+            Directory.Delete(Home, true);
+            Directory.Delete(Game, true);
         }
 
         public static string NewDir()
@@ -105,6 +107,7 @@ namespace SBGModLauncher.Tests
         {
             process.Kill();
             process.WaitForExit();
+            Directory.Delete(Data, true);
         }
     }
 
