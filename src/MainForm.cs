@@ -451,7 +451,8 @@ namespace SBGModLauncher
         void SetBusy(bool on)
         {
             busy = on;
-            foreach (var b in new[] { btnCheck, btnBrowse, btnUpdate, btnPlay, btnBanner })
+            // The server box too: a server committed while busy would not be fetched.
+            foreach (var b in new Control[] { serverBox, btnCheck, btnBrowse, btnUpdate, btnPlay, btnBanner })
                 b.Enabled = !on;
             grid.Enabled = !on;
             // The mods checkbox stays disabled, even when idle, if the doorstop state of the game

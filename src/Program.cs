@@ -52,11 +52,10 @@ namespace SBGModLauncher
                     // adds Apply before it.
                     case "--check": break;
                     case "--sync":  sync = true; break;
-                    // A value flag given as the last argument makes args[++i] throw
-                    // IndexOutOfRangeException outside the try block.
-                    case "--server":  server  = args[++i]; break;
-                    case "--game":    game    = args[++i]; break;
-                    case "--disable": disable = args[++i]; break;
+                    // A value flag given as the last argument, with no value, gets the usage line.
+                    case "--server":  if (i + 1 < args.Length) { server  = args[++i]; break; } goto default;
+                    case "--game":    if (i + 1 < args.Length) { game    = args[++i]; break; } goto default;
+                    case "--disable": if (i + 1 < args.Length) { disable = args[++i]; break; } goto default;
                     default:
                         Console.Error.WriteLine(
                             "Использование: SBGModLauncher.exe --check|--sync [--server URL] [--game DIR] [--disable id1,id2]");

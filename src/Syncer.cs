@@ -78,6 +78,7 @@ namespace SBGModLauncher
                 File.WriteAllText(CachedManifestPath, json, new UTF8Encoding(false));
             }
             catch (IOException) { /* кэш недоступен — не критично */ }
+            catch (UnauthorizedAccessException) { /* нет прав на кэш — тоже не критично */ }
             return m;
         }
 
