@@ -245,12 +245,12 @@ namespace SBGModLauncher
 
             // Какие нужные файлы не на месте или изменились
             Progress(0, 1, "Проверка файлов…");
-            var toRemove = new List<FileEntry>();
+            var toInstall = new List<FileEntry>();
             foreach (var f in want.Values)
             {
                 string full = FullPath(f.Path);
                 if (!File.Exists(full) || !f.Keep && FileSha256(full) != f.Sha256)
-                    toRemove.Add(f);
+                    toInstall.Add(f);
             }
 
             // Файлы, которые принадлежат пакетам, но больше не нужны (выключен или удалён на сервере)
@@ -266,12 +266,12 @@ namespace SBGModLauncher
             }
             var stalePresent = stale.Where(path => File.Exists(FullPath(path))).ToList();
 
-            bool hasWork = toRemove.Count > 0 || stalePresent.Count > 0;
+            bool hasWork = toInstall.Count > 0 || stalePresent.Count > 0;
             if (hasWork && GameRunning(GameDir))
                 throw new InvalidOperationException("Закройте Super Battle Golf — пока игра запущена, файлы модов заняты.");
 
             // Что нужно скачать
-            var toDownload = toRemove.Where(f => !File.Exists(Path.Combine(blobDir, f.Sha256))).ToList();
+            var toDownload = toInstall.Where(f => !File.Exists(Path.Combine(blobDir, f.Sha256))).ToList();
             long totalBytes = toDownload.Sum(f => f.Size);
             long downloaded = 0;
 
@@ -290,10 +290,10 @@ namespace SBGModLauncher
             result.Bytes = downloaded;
 
             // Установка: сначала во временный файл, потом замена — игра либо видит старый файл, либо новый.
-            for (int i = 0; i < toRemove.Count; i++)
+            for (int i = 0; i < toInstall.Count; i++)
             {
-                var f = toRemove[i];
-                Progress(i, toRemove.Count, "Установка: " + Path.GetFileName(f.Path));
+                var f = toInstall[i];
+                Progress(i, toInstall.Count, "Установка: " + Path.GetFileName(f.Path));
                 string target = FullPath(f.Path);
                 EnsureDirectory(Path.GetDirectoryName(target), state);
                 string temp = target + ".sbgnew";
@@ -355,11 +355,11 @@ namespace SBGModLauncher
         // Чистим опустевшие папки внутри BepInEx, саму BepInEx\plugins не трогаем.
         private void RemoveEmptyDirs(string dir)
         {
-            string plugins = Path.Combine(GameDir, "BepInEx");
-            while (dir != null && dir.StartsWith(plugins + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+            string bepInEx = Path.Combine(GameDir, "BepInEx");
+            while (dir != null && dir.StartsWith(bepInEx + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
                    Directory.Exists(dir) && !Directory.EnumerateFileSystemEntries(dir).Any())
             {
-                if (string.Equals(dir, Path.Combine(plugins, "plugins"), StringComparison.OrdinalIgnoreCase)) return;
+                if (string.Equals(dir, Path.Combine(bepInEx, "plugins"), StringComparison.OrdinalIgnoreCase)) return;
                 Directory.Delete(dir);
                 dir = Path.GetDirectoryName(dir);
             }
