@@ -122,15 +122,15 @@ namespace SBGModLauncher
 
         Control BuildSettings()
         {
-            var grid2 = new TableLayoutPanel
+            var fields = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 3, RowCount = 2,
                 BackColor = Card, Padding = new Padding(S(12), S(8), S(12), S(8)),
                 Margin = new Padding(0, 0, 0, S(10))
             };
-            grid2.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            grid2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            grid2.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            fields.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
             serverBox = MakeTextBox(settings.Server);
             serverBox.KeyDown += async (s, e) =>
@@ -146,13 +146,13 @@ namespace SBGModLauncher
             btnBrowse = MakeButton("Обзор…", false);
             btnBrowse.Click += (s, e) => BrowseGame();
 
-            grid2.Controls.Add(MakeFieldLabel("Сервер"), 0, 0);
-            grid2.Controls.Add(serverBox, 1, 0);
-            grid2.Controls.Add(btnCheck, 2, 0);
-            grid2.Controls.Add(MakeFieldLabel("Папка игры"), 0, 1);
-            grid2.Controls.Add(gameBox, 1, 1);
-            grid2.Controls.Add(btnBrowse, 2, 1);
-            return grid2;
+            fields.Controls.Add(MakeFieldLabel("Сервер"), 0, 0);
+            fields.Controls.Add(serverBox, 1, 0);
+            fields.Controls.Add(btnCheck, 2, 0);
+            fields.Controls.Add(MakeFieldLabel("Папка игры"), 0, 1);
+            fields.Controls.Add(gameBox, 1, 1);
+            fields.Controls.Add(btnBrowse, 2, 1);
+            return fields;
         }
 
         Control BuildBanner()
@@ -613,8 +613,8 @@ namespace SBGModLauncher
                 if (fetch || manifest == null)
                 {
                     SetStatus("Подключение к серверу…", Muted);
-                    var syncer0 = MakeSyncer();
-                    try { manifest = await Task.Run(() => syncer0.FetchManifest()); ShowManifest(); }
+                    var fetcher = MakeSyncer();
+                    try { manifest = await Task.Run(() => fetcher.FetchManifest()); ShowManifest(); }
                     catch (Exception e)
                     {
                         Log(e.Message);
@@ -932,9 +932,9 @@ namespace SBGModLauncher
                 statusText);
             var row = grid.Rows[i];
             row.Tag = id;
-            var statusCell = row.Cells["status"].Style;
-            statusCell.ForeColor = statusColor;
-            statusCell.SelectionForeColor = statusColor;
+            var statusStyle = row.Cells["status"].Style;
+            statusStyle.ForeColor = statusColor;
+            statusStyle.SelectionForeColor = statusColor;
             if (!wanted)
             {
                 row.Cells["name"].Style.ForeColor = Muted;

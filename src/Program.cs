@@ -80,22 +80,22 @@ namespace SBGModLauncher
 
             try
             {
-                var sync2 = new Syncer(server, game);
-                sync2.OnLog = Console.WriteLine;
+                var syncer = new Syncer(server, game);
+                syncer.OnLog = Console.WriteLine;
 
-                Console.WriteLine("Сервер: " + sync2.Server);
-                Console.WriteLine("Игра:   " + sync2.GameDir);
+                Console.WriteLine("Сервер: " + syncer.Server);
+                Console.WriteLine("Игра:   " + syncer.GameDir);
 
-                Manifest m = sync2.FetchManifest();
+                Manifest m = syncer.FetchManifest();
                 if (sync)
                 {
-                    SyncResult r = sync2.Apply(m, disabled);
+                    SyncResult r = syncer.Apply(m, disabled);
                     Console.WriteLine(r.Summary);
                 }
 
                 // State is reloaded after Apply so the listing reflects what the sync just
                 // installed or removed.
-                var local = LocalState.Load(sync2.GameDir);
+                var local = LocalState.Load(syncer.GameDir);
                 var wanted = Syncer.ComputeWanted(m, disabled);
                 foreach (var p in m.Packages)
                 {
