@@ -97,7 +97,7 @@ namespace SBGModLauncher
             };
             var subtitle = new Label
             {
-                Text = "Менеджер модов Super Battle Golf · лаунчер 1.0.1",
+                Text = "Менеджер модов Super Battle Golf · лаунчер " + Program.Version,
                 AutoSize = true, ForeColor = Muted, Margin = new Padding(S(2), 0, 0, 0)
             };
             var left = new FlowLayoutPanel
@@ -515,7 +515,7 @@ namespace SBGModLauncher
 
         async Task OnStartup()
         {
-            Log("Лаунчер 1.0.1 запущен");
+            Log("Лаунчер " + Program.Version + " запущен");
             // Steam is searched only when the saved folder is missing or gone, and the result is
             // saved at once.
             if (string.IsNullOrEmpty(settings.GamePath) || !System.IO.Directory.Exists(settings.GamePath))
@@ -801,7 +801,7 @@ namespace SBGModLauncher
             if (launcherPrompted) return;
             launcherPrompted = true;
             var r = MessageBox.Show(this,
-                $"Доступна новая версия лаунчера: {manifest.Launcher.Version} (у вас 1.0.1).\nОбновить сейчас?",
+                $"Доступна новая версия лаунчера: {manifest.Launcher.Version} (у вас {Program.Version}).\nОбновить сейчас?",
                 "Обновление лаунчера", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r == DialogResult.Yes) await UpdateLauncher();
         }
@@ -1005,7 +1005,7 @@ namespace SBGModLauncher
             banner.Visible = news;
             if (news)
                 bannerLabel.Text = "Доступна новая версия лаунчера " + manifest.Launcher.Version +
-                                   " (у вас 1.0.1)";
+                                   " (у вас " + Program.Version + ")";
         }
     }
 }

@@ -48,7 +48,7 @@ namespace SBGModLauncher
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Timeout = timeoutMs;
             req.ReadWriteTimeout = 60000;
-            req.UserAgent = "SBGModLauncher/1.0.1";
+            req.UserAgent = "SBGModLauncher/" + Program.Version;
             req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             return req;
         }
