@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Windows.Forms;
 
@@ -70,9 +71,9 @@ namespace SBGModLauncher
 
             // A "--disable" list replaces the saved disabled set entirely rather than adding to
             // it; the saved settings are not changed.
-            System.Collections.Generic.ICollection<string> disabled =
+            ICollection<string> disabled =
                 disable != null
-                    ? new System.Collections.Generic.HashSet<string>(
+                    ? new HashSet<string>(
                           disable.Split(new[] { ',' },
                               StringSplitOptions.RemoveEmptyEntries),
                           StringComparer.OrdinalIgnoreCase)
